@@ -17,4 +17,10 @@ internal enum BrandIcon
 	Offline,
 	Connecting,
 	Unknown,
+	Sync = Connecting,
+	Waiting = Connecting,
+	Ok = Online,
+	Teased = Online,
+	Disconnected = Offline,
+	Runners = Logo,
 }

@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -23,7 +24,7 @@ namespace BelvaRen;
 /// <summary>A compact file opener below or inside a message.</summary>
 sealed class AttachmentCard : Border
 {
-    readonly LostikApi api;
+    readonly TormebexApi api;
     readonly MediaFile file;
     readonly CancellationToken session;
     readonly TextBlock state = Ui.PixelText("", 11, false, Ui.Muted);
@@ -36,7 +37,7 @@ sealed class AttachmentCard : Border
     Bitmap? preview;
     GifPlayback? animation;
 
-    public AttachmentCard(LostikApi api, MediaFile file, CancellationToken session,
+    public AttachmentCard(TormebexApi api, MediaFile file, CancellationToken session,
         Action? closePanel = null, bool compact = false)
     {
         this.api = api;

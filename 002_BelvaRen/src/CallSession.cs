@@ -759,7 +759,7 @@ sealed partial class CallSession
         {
             // An id whose account is not loaded yet gets a placeholder tile until ReadNewMembers
             // fills it.
-            var member = members.TryGetValue(id, out var found) ? found : PersonTile(new(id, "", "Участник"));
+            var member = members.TryGetValue(id, out var found) ? found : PersonTile(new(id, "", "Участник", ""));
             var label = Ui.PixelText(id == self.Id ? member.Name + " (вы)" : member.Name, 10.67, true);
             label.TextTrimming = TextTrimming.CharacterEllipsis;
             label.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
@@ -829,7 +829,7 @@ sealed partial class CallSession
     /// Once any ring has played, heardRing stays true so StopRinging silences the system sound.
     /// </summary>
     private void PlayRing() => heardRing =
-        sound(state.Incoming ? DesktopSound.Incoming : DesktopSound.Ringing) || heardRing;
+        sound(state.Incoming ? DesktopSound.Incoming : DesktopSound.Ringback) || heardRing;
 
     private void StopRinging()
     {
@@ -893,6 +893,37 @@ sealed partial class CallSession
         RefreshMediaLayout();
         LayoutChanged?.Invoke();
         _ = ConnectMedia();
+    }
+
+    /// <summary>
+    /// Joins the call's media: the site hands out the access, the worker is started with it and
+    /// reports through OnMedia until it completes. A new key index joins again and replaces the
+    /// worker, which re-enumerates its devices on the next "ready".
+    /// </summary>
+    private async Task ConnectMedia()
+    {
+        if (closed || connecting) return;
+        connecting = true;
+        NativeCallMedia current;
+        try
+        {
+            var access = await api.JoinCall(state.Id, stop.Token);
+            if (closed) return;
+            media?.Close();
+            StopVideoFrames();
+            ready = false;
+            mediaKeyIndex = access.KeyIndex;
+            media = current = new NativeCallMedia(access, true, mic.IsChecked != true, OnMedia);
+        }
+        catch (Exception error) when (DirectoryWindow.CallFailure(error) || error is InvalidOperationException
+            or System.ComponentModel.Win32Exception or ObjectDisposedException)
+        {
+            if (!closed) SetStatus("Не удалось подключить звук");
+            return;
+        }
+        finally { connecting = false; }
+        await current.Completion;
+        if (ReferenceEquals(media, current)) { media = null; ready = false; }
     }
 
     private void OnMedia(string message)

@@ -28,7 +28,7 @@ using LostikPreview;
 namespace BelvaRen;
 
 sealed class ChatPane : Grid {
-    readonly LostikApi api;
+    readonly TormebexApi api;
     readonly Account me;
     Conversation conversation;
     readonly DirectoryWindow directory;
@@ -105,7 +105,7 @@ sealed class ChatPane : Grid {
     readonly Button videoCall;
 
     public ChatPane(
-        LostikApi api,
+        TormebexApi api,
         Account me,
         Conversation conversation,
         LocalStore store,

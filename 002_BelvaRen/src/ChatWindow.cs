@@ -6,7 +6,7 @@ using Avalonia.Media;
 using LostikPreview;
 
 sealed class ChatWindow : Window {
-    readonly LostikApi api;
+    readonly TormebexApi api;
     readonly Account me;
     readonly LocalStore store;
     readonly CancellationToken token;
@@ -26,7 +26,7 @@ sealed class ChatWindow : Window {
     /// </summary>
     double layoutWidth = 577, layoutHeight = 492;
 
-    public ChatWindow(LostikApi api, Account me, LocalStore store, CancellationToken token, Action<Exception> report, DirectoryWindow directory, MessageAttention attention) {
+    public ChatWindow(TormebexApi api, Account me, LocalStore store, CancellationToken token, Action<Exception> report, DirectoryWindow directory, MessageAttention attention) {
         this.api = api; this.me = me; this.store = store; this.token = token; this.report = report; this.directory = directory; this.attention = attention;
         Ui.Apply(this, "BelvaRen · Переписка", 577, 492);
         WindowDecorations = WindowDecorations.None;

@@ -19,7 +19,7 @@ namespace BelvaRen;
 // chosen account as the dialog's result.
 sealed class ContactPicker : Window
 {
-  private readonly LostikApi service;
+  private readonly TormebexApi service;
   private readonly Func<Account, Control> avatar;
   private readonly CancellationTokenSource lifetime;
   private readonly TextBox query = Ui.Input("Логин или имя");
@@ -30,7 +30,7 @@ sealed class ContactPicker : Window
   private string phrase = ""; // The phrase behind 'cursor' - 'Ещё' continues what 'Найти' started.
   private string cursor = ""; // The next page's cursor, empty when there is nothing more to ask for.
 
-  public ContactPicker(LostikApi service, Func<Account, Control> avatar, string title, string action,
+  public ContactPicker(TormebexApi service, Func<Account, Control> avatar, string title, string action,
     CancellationToken token, string initial = "")
   {
     this.service = service;

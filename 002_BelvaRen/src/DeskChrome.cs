@@ -128,11 +128,11 @@ internal static class DeskChrome
 
 
     public static void ApplyDialog(Window dialog, string title, int width, int height,
-        Control content, Control? titleIcon = null, bool captionOnly = false)
+        Control content, Control? titleIcon = null, bool captionOnly = false, bool resizable = false)
     {
         Ui.Apply(dialog, title, width, height);
         dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        dialog.CanResize = false;
+        dialog.CanResize = resizable;
         dialog.Background = Brushes.Transparent;
         // Owned dialogs use the compact frame without a minimise button; without an icon
         // only the caption is shown.
@@ -207,7 +207,7 @@ internal static class DeskChrome
     /// Check box with a 13 px square and an 8-step pixel tick. The template ignores Content and
     /// draws caption in pixel text, so the automation name is set separately below.
     /// </summary>
-    public static CheckBox Check(string caption, bool value)
+    public static CheckBox Check(string caption, bool value = false)
     {
         var check = new CheckBox
         {

@@ -19,7 +19,7 @@ internal static class DeskMenu
 
     /// <summary>One menu item with an optional icon and a click action.</summary>
     public static MenuItem Item(string label, string? icon, System.Action click,
-        bool enabled = true) => new()
+        bool enabled = true) => new MenuItem
     {
         Header = label,
         Icon = icon is null ? null : Icon(icon),
@@ -28,7 +28,7 @@ internal static class DeskMenu
     }.With(item => item.Click += (_, _) => click());
 
     /// <summary>Check item: its state flips on each click and is passed to the callback.</summary>
-    public static MenuItem Toggle(string label, bool enabled, System.Action<bool> change) => new()
+    public static MenuItem Toggle(string label, bool enabled, System.Action<bool> change) => new MenuItem
     {
         Header = label, ToggleType = MenuItemToggleType.CheckBox, IsChecked = enabled,
         FontFamily = Ui.Font, FontSize = 11, MinHeight = 21

@@ -72,7 +72,7 @@ sealed class DesktopFeedWindow:Window
     };
   }
 
-  public static DesktopFeedWindow News(LostikApi api,Action openSite,CancellationToken token)
+  public static DesktopFeedWindow News(TormebexApi api,Action openSite,CancellationToken token)
   {
     var window=new DesktopFeedWindow("Новости Lostik",
       "history",token);
@@ -215,7 +215,7 @@ sealed class DesktopFeedWindow:Window
     return window;
   }
 
-  public static DesktopFeedWindow Update(LostikApi api,LocalStore store,DesktopRelease?release,Action<string> restart,CancellationToken token)
+  public static DesktopFeedWindow Update(TormebexApi api,LocalStore store,DesktopRelease?release,Action<string> restart,CancellationToken token)
   {
     var window=new DesktopFeedWindow("Обновление BelvaRen",
       "file",token);
@@ -274,7 +274,7 @@ sealed class DesktopFeedWindow:Window
         window.status.Text="Распаковываю…";
         try
         {
-          var path=await Task.Run(()=>DesktopUpdate.Extract(cached,folder));
+          var path=await DesktopUpdate.Extract(release,cached,window.lifetime.Token);
           if(window.lifetime.Token.IsCancellationRequested)
           {
             busy=false;
@@ -311,9 +311,7 @@ sealed class DesktopFeedWindow:Window
       });
       try
       {
-        var archive=await api.DownloadAsync(release.DownloadUri,progress,stop);
-        if(stop.IsCancellationRequested)return;
-        await File.WriteAllBytesAsync(cached,archive,stop);
+        await api.DownloadRelease(release,folder,progress,stop);
         if(stop.IsCancellationRequested)
         {
           File.Delete(cached);

@@ -40,7 +40,7 @@ internal sealed partial class DirectoryWindow : Window
         if (peer is not null)
         {
             items.Add(new Separator());
-            items.Add(RosterIcons.MenuItem("Анкета", "profile", () => ShowContactProfile(peer, active), true));
+            items.Add(RosterIcons.MenuItem("Анкета", "profile", () => ShowContactProfile(peer.Handle, this), true));
         }
         items.Add(new Separator());
         items.Add(DeskMenu.Item("Архив сообщений", "history", () => ShowHistory(token), true));
@@ -82,7 +82,7 @@ internal sealed partial class DirectoryWindow : Window
         Header = text, IsEnabled = false, ToggleType = MenuItemToggleType.Radio, FontFamily = Ui.Font,
         FontSize = 12, MinHeight = 23
     };
-    async Task BindPresenceRules(LostikApi service, CancellationTokenSource active, Account peer, ContextMenu menu, MenuItem show, MenuItem hide)
+    async Task BindPresenceRules(TormebexApi service, CancellationTokenSource active, Account peer, ContextMenu menu, MenuItem show, MenuItem hide)
     {
         var loading = CancellationTokenSource.CreateLinkedTokenSource(active.Token);
         try
@@ -109,9 +109,8 @@ internal sealed partial class DirectoryWindow : Window
             if (loading.IsCancellationRequested || !menu.IsOpen) return;
             void Bind(MenuItem item, bool valueShow)
             {
-                // An item counts as chosen only for a rule with no end time; a rule with an end
-                // time leaves both items unchecked, and a click then sets a permanent rule.
-                var wanted = rule is not null && rule.Show == valueShow && rule.Until is null;
+                // An item counts as chosen when the rule points its way.
+                var wanted = rule is not null && rule.Allowed == valueShow;
                 if (wanted) item.IsChecked = true;
                 item.Click += async (_, _) =>
                 {
@@ -120,8 +119,7 @@ internal sealed partial class DirectoryWindow : Window
                     {
                         // Clicking the item that already matches the rule clears it; clicking the
                         // other item replaces it with a permanent rule in that direction.
-                        if (wanted) await service.ClearPresenceException(peer.Id, active.Token);
-                        else await service.SetPresenceException(peer.Id, new PresenceException(valueShow, null, ""), active.Token);
+                        await service.SetPresenceException(peer.Id, wanted ? null : valueShow, rule?.Version ?? 0, active.Token);
                     }
                     catch (OperationCanceledException) when (active.IsCancellationRequested) { return; }
                     catch (Exception error) when (error is ApiError or HttpRequestException or IOException or OperationCanceledException or JsonException)
@@ -170,7 +168,7 @@ internal sealed partial class DirectoryWindow : Window
         store.SetAlias(peer.Id, input.Text?.Trim() ?? "");
         ContactsChanged();
     }
-    async Task ChangeRosterSubscription(LostikApi service, Account peer, bool isFriend, CancellationToken token)
+    async Task ChangeRosterSubscription(TormebexApi service, Account peer, bool isFriend, CancellationToken token)
     {
         var relationship = await service.ContactRelationship(peer.Handle, token);
         if (token.IsCancellationRequested) return;
@@ -188,7 +186,7 @@ internal sealed partial class DirectoryWindow : Window
         ContactsChanged();
         status.Text = result.Requested ? "Запрос отправлен." : result.Following ? "Вы подписаны." : "Подписка снята.";
     }
-    async Task ChangeRosterBlock(LostikApi service, Account peer, bool blocked, CancellationToken token)
+    async Task ChangeRosterBlock(TormebexApi service, Account peer, bool blocked, CancellationToken token)
     {
         if (blocked)
         {
@@ -285,7 +283,7 @@ internal sealed partial class DirectoryWindow : Window
         try
         {
             // A contact with no conversation gets one started on the server before the call.
-            var conversation = entry.Conversation ?? await service.StartChat(peer.Id, token);
+            var conversation = entry.Conversation ?? await service.StartChat(peer.Handle, token);
             if (token.IsCancellationRequested) return;
             if (conversation.CanSend && !conversation.BlockedByMe) await PlaceCall(conversation, false);
             else if (status is not null) status.Text = "Звонок этому контакту недоступен.";
@@ -366,10 +364,10 @@ internal sealed partial class DirectoryWindow : Window
                         Exception? failure = null;
                         try
                         {
-                            await service.RespondGroupInvitation(invite.ContactId, invite.Id, acceptInvite, closed.Token);
+                            await service.ChangeGroup(invite.Id, new(acceptInvite ? "accept" : "decline"), closed.Token);
                             // Only the last accepted group is remembered; it is opened after the
                             // dialog closes.
-                            if (acceptInvite) accepted = invite.ContactId;
+                            if (acceptInvite) accepted = invite.Id;
                             rows.Children.Remove(row);
                             message.Text = rows.Children.Count == 0 ? "Новых приглашений нет." : "";
                             // The dialog closes by itself once the last invitation is handled.
@@ -476,7 +474,7 @@ internal sealed partial class DirectoryWindow : Window
         // one.
         if (rosterMenu?.IsOpen == true) { rosterMenu.Close(); return; }
         var menu = DeskMenu.ShowRightAligned(anchor,
-            RosterIcons.MenuItem("Добавить контакт", "add-contact", AddContact, true),
+            RosterIcons.MenuItem("Добавить контакт", "add-contact", () => _ = AddContact(), true),
             RosterIcons.MenuItem("Добавить группу контактов", "new-group", () => _ = CreateContactFolder(), true),
             RosterMenuHeading("Режимы"),
             DeskMenu.Toggle("Показывать фото", showAvatars, SetAvatars),

@@ -194,7 +194,7 @@ internal sealed partial class DirectoryWindow : Window
         }
         next.Add(new FolderHeader(RecentKey, "Недавние диалоги", recent.Count));
         if (!collapsedFolders.Contains(RecentKey))
-            next.AddRange(recent.Select(conversation => new Entry(conversation, conversation.DirectPeer, true)));
+            next.AddRange(recent.Select(RecentEntry));
         // The ordinary 8-second refresh and online-list updates can prove that the
         // contacts themselves are unchanged. In that case update the existing rows'
         // presence content instead of discarding and recreating the whole directory;
@@ -289,7 +289,7 @@ internal sealed partial class DirectoryWindow : Window
         _ = ChooseStatus(choice);
     }
 
-    private async Task LoadOwnStatus(LostikApi service, Account account, CancellationToken token)
+    private async Task LoadOwnStatus(TormebexApi service, Account account, CancellationToken token)
     {
         int revision = statusRevision;
         try
@@ -381,7 +381,7 @@ internal sealed partial class DirectoryWindow : Window
         attention = new(showTray, OpenFromTray);
         if (showTray)
         {
-            trayStatusMenu = new(RevealDirectory, OpenTrayInbox, Close, SelectTrayStatus);
+            trayStatusMenu = new(RevealDirectory, () => _ = OpenTrayInbox(), Close, SelectTrayStatus);
             attention.SetMenu(trayStatusMenu.Menu);
             RefreshTrayStatusMenu();
         }

@@ -138,17 +138,13 @@ internal sealed partial class DirectoryWindow : Window
             if (token.IsCancellationRequested
                 || !manual && (release is null || DesktopFeedWindow.IsDeferred(store, release)))
                 return;
-            OpenEventWindow("update", () => new DesktopFeedWindow(
-                "belvaren", "Обновление BelvaRen", service,
-                (x, t) => x.DesktopReleases(t), release, null, item =>
-                {
-                    // The release from the selected item is preferred over the one found at check
-                    // time.
-                    var current = item.Aux is DesktopRelease r ? r : release;
-                    return current is not null && new DesktopUpdate().Launch(service.Origin)
-                        ? CloseForUpdate() : System.Threading.Tasks.Task.CompletedTask;
-                }, _ => OpenSite("/join/desktop"), _ => OpenSite("/download/desktop"),
-                store: store), null);
+            // The unpacked build is started with this site and state folder, and this instance
+            // closes so the new one can take over.
+            OpenEventWindow("update", () => DesktopFeedWindow.Update(service, store, release, exe =>
+            {
+                DesktopUpdate.Launch(exe, service.Origin, store.Folder);
+                Close();
+            }, token), null);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception caught)

@@ -20,7 +20,7 @@ using Avalonia.Threading;
 using Avalonia;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using TormebexPreview;
+using LostikPreview;
 
 namespace BelvaRen;
 
@@ -99,7 +99,7 @@ sealed partial class DirectoryWindow : Window
         var ticket = ++statusRequest;
         var peers = ActiveGroupPeers.Concat(AlertPeers())
         .DistinctBy(p => p.Id).Where(p => presence.TryGetValue(p.Id, out var value) &&
-        value is { Visible: true, DisplayedOnlineOwner: true })
+        value is { Visible: true, Online: true })
         .OrderBy(p => p.Id, StringComparer.Ordinal).ToArray();
         if (peers.Length == 0) return;
         var pages = (peers.Length + pageSize - 1) / pageSize;
@@ -111,7 +111,7 @@ sealed partial class DirectoryWindow : Window
         {
             try
             {
-                return (peer.Id, await service.StatusMarkdown(peer, token));
+                return (peer.Id, (string?)(await service.Profile(peer.Handle, token)).Status);
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {
@@ -186,7 +186,7 @@ sealed partial class DirectoryWindow : Window
         UpdateRosterActions();
         if (!features.Birthdays && birthdaysAvailable) ResetBirthdays();
         birthdaysAvailable = features.Birthdays;
-        if (birthdaysAvailable) RefreshBirthdays(token, workHours: false);
+        if (birthdaysAvailable) RefreshBirthdays(token, force: false);
         chat?.RefreshFormatToolbar();
     }
 

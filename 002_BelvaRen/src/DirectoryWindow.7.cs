@@ -17,6 +17,9 @@ sealed partial class DirectoryWindow : Window
 {
     private sealed partial record FolderHeader
     {
+        private int bbt = Total;
+        private int? bbu = Online;
+        public FolderHeader(string id, string name, int total) : this(id, name, total, null) { }
         public int Total { get => bbt; init => bbt = value; }
         public int? Online { get => bbu; init => bbu = value; }
     }
@@ -32,10 +35,10 @@ sealed partial class DirectoryWindow : Window
     private sealed record Entry(
         string Name,
         string Detail,
-        string Preview,
+        string? Preview,
         long Unread,
         Conversation? Conversation,
-        Account? Person,
+        Account? Person = null,
         bool Recent = false)
     {
         /// <summary>
@@ -53,7 +56,7 @@ sealed partial class DirectoryWindow : Window
             text.IsVisible = !string.IsNullOrEmpty(text.Text);
     }
 
-    MenuItem SortItem(string title, RosterSort sort)
+    MenuItem SortChoice(string title, RosterSort sort)
     {
         MenuItem item = DeskMenu.Item(title, null,
             () => SaveRosterPreferences(rosterPreferences with { Sort = sort }, true), true);
@@ -324,5 +327,15 @@ sealed partial class DirectoryWindow : Window
 
         internal void Attached(object? sender, VisualTreeAttachmentEventArgs args) =>
             Dispatcher.UIThread.Post(OnLoaded, DispatcherPriority.Loaded);
+
+        /// <summary>
+        /// Once the screen is shown, a saved session is restored; otherwise the handle field takes
+        /// the focus.
+        /// </summary>
+        void OnLoaded()
+        {
+            if (previous is not null) Restore();
+            else handle.Focus();
+        }
     }
 }

@@ -40,7 +40,7 @@ sealed partial class DirectoryWindow : Window
     private bool checkingUpdate;
     private CancellationTokenSource? session;
     private CancellationTokenSource? network;
-    private LostikApi? api;
+    private TormebexApi? api;
     private SavedSignIn signInStore = null!;
     private SessionCookies? savedSession;
     private Account? me;
@@ -455,7 +455,7 @@ sealed partial class DirectoryWindow : Window
         }
     }
 
-    async Task ShowCall(LostikApi service, CallState state, Conversation conversation, CancellationToken token)
+    async Task ShowCall(TormebexApi service, CallState state, Conversation conversation, CancellationToken token)
     {
         if (me is not { } self || conversation.DirectPeer is null && conversation.Group is null || callWindow is not null) return;
         // Incoming calls in a muted conversation are ended at once without a window.
@@ -573,7 +573,7 @@ sealed partial class DirectoryWindow : Window
         refreshTimer.Start();
         updateTimer.Start();
         CheckDesktopUpdate(false);
-        LoadList(showLoading: false, initial: true);
+        LoadList(next: false, quiet: true);
         UpdateInbox(token);
         Watch(service, token);
         if (me is not null) LoadOwnStatus(service, me, token);
@@ -596,7 +596,7 @@ sealed partial class DirectoryWindow : Window
         api?.PauseTransport();
     }
 
-    async Task EndDisconnectedCall(LostikApi service, string id)
+    async Task EndDisconnectedCall(TormebexApi service, string id)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         timeout.CancelAfter(TimeSpan.FromSeconds(2));

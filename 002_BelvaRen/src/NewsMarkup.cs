@@ -117,7 +117,7 @@ internal static partial class NewsMarkup
                         BorderThickness = new Thickness(),
                         Cursor = new Cursor(StandardCursorType.Hand)
                     };
-                    DeskChrome.ButtonSurface(button, secondary: true);
+                    DeskChrome.ButtonSurface(button, preserveBackground: true);
                     ToolTip.SetTip(button, target.AbsoluteUri);
                     button.Click += (_, _) => openLink(target);
                     block.Inlines.Add(new Avalonia.Controls.Documents.InlineUIContainer(button));

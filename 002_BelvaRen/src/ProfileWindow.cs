@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -17,7 +18,7 @@ internal sealed class ProfileWindow : Window
 {
     private static readonly IBrush Paper = Ui.Brush("#fffdfd");
     private static readonly IBrush Edge = Ui.Brush("#b8a8c0");
-    private readonly LostikApi api;
+    private readonly TormebexApi api;
     private readonly ProfileDetails profile;
     private readonly string nickname;
     private readonly CancellationTokenSource requests;
@@ -30,7 +31,7 @@ internal sealed class ProfileWindow : Window
     private GifPlayback? animation;
 
     public ProfileWindow(
-        LostikApi api,
+        TormebexApi api,
         string handle,
         ProfileDetails profile,
         CancellationToken token,
@@ -84,7 +85,7 @@ internal sealed class ProfileWindow : Window
         // writing.
         Ui.Add(body, Footer(handle, profile.CanMessage && canWrite), 2, 0);
         DeskChrome.ApplyDialog(this, "Анкета — " + nickname, 484, 528, body,
-            RosterIcons.Picture("profile", 16), sizable: false);
+            RosterIcons.Picture("profile", 16), resizable: false);
         // Images load only once the window is open, and the portrait and cover load in parallel
         // under one token.
         Opened += async (_, _) =>
@@ -309,7 +310,7 @@ internal sealed class ProfileWindow : Window
         Window dialog = new();
         Border picture = Panel(new Image { Source = photo, Stretch = Stretch.Uniform }, new Thickness(8));
         DeskChrome.ApplyDialog(dialog, nickname, 370, 396, picture,
-            RosterIcons.Picture("profile", 16), sizable: false);
+            RosterIcons.Picture("profile", 16), resizable: false);
         dialog.KeyDown += (_, args) => { if (args.Key == Key.Escape) dialog.Close(); };
         await dialog.ShowDialog(this);
     }

@@ -278,7 +278,7 @@ internal sealed class TormebexApi : IDisposable
     }
     public Task<ChatGroupDetails> ReadGroup(string id, CancellationToken token) => Get<ChatGroupDetails>("conversations/" + Esc(id) + "/group", token);
     public Task<ChatGroupInvitation[]> GroupInvitations(CancellationToken token) => Get<ChatGroupInvitation[]>("group-invitations", token);
-    public Task ChangeGroup(string id, ChatGroupAction action, CancellationToken token) => Send<object>(HttpMethod.Post, "conversations/" + Esc(id) + "/group", action, token);
+    public Task<ChatGroupChange> ChangeGroup(string id, ChatGroupAction action, CancellationToken token) => Send<ChatGroupChange>(HttpMethod.Post, "conversations/" + Esc(id) + "/group", action, token);
     /// <summary>
     /// A leading '@' is stripped from the handle before it is sent.
     /// </summary>

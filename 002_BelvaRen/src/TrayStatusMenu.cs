@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Path = Avalonia.Controls.Shapes.Path;
+using PopupPositioning = Avalonia.Controls.Primitives.PopupPositioning;
 
 namespace BelvaRen;
 

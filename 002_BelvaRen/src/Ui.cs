@@ -35,22 +35,29 @@ internal static class Ui
         }
     }
     public static IBrush Brush(string color) => ThemeTone.Brush(color);
-    public static TextBlock Text(string text, double size = 12, bool bold = false, IBrush? ink = null) => new()
+    /// <summary>Runs a change on an object and hands the same object back, for use inside expressions.</summary>
+    public static T With<T>(this T item, Action<T> change)
+    {
+        change(item);
+        return item;
+    }
+
+    public static TextBlock Text(string text, double size = 12, bool bold = false, IBrush? color = null) => new()
     {
         Text = text,
         FontSize = size,
         FontWeight = bold ? FontWeight.Bold : FontWeight.Normal,
-        Foreground = ink ?? Ink,
+        Foreground = color ?? Ink,
     };
 
     public static TextBlock PixelText(string text, double size = 12, bool bold = false,
-        IBrush? ink = null)
+        IBrush? color = null)
     {
         var label = new OutlineLabel
         {
             Text = text, FontFamily = Font, FontSize = size,
             FontWeight = bold ? FontWeight.Bold : FontWeight.Normal,
-            Foreground = ink ?? Ink,
+            Foreground = color ?? Ink,
         };
         AlignText(label);
         return label;
@@ -144,7 +151,7 @@ internal static class Ui
         return row;
     }
 
-    public static void Add(Grid grid, Control child, int row, int column = 0)
+    public static void Add(this Grid grid, Control child, int row = 0, int column = 0)
     {
         Grid.SetRow(child, row);
         Grid.SetColumn(child, column);
@@ -211,7 +218,7 @@ internal sealed class ArchiveWindow : Window
 {
     private sealed record ArchiveLine(long Sequence, string Author, string Body, DateTimeOffset When);
 
-    private readonly LostikApi api;
+    private readonly TormebexApi api;
     private readonly Conversation conversation;
     private readonly Func<bool> online;
     private readonly Func<Message[]> cached;
@@ -228,7 +235,7 @@ internal sealed class ArchiveWindow : Window
     private bool loading;
     private bool hasMore;
 
-    public ArchiveWindow(LostikApi api, Conversation conversation,
+    public ArchiveWindow(TormebexApi api, Conversation conversation,
         System.Threading.CancellationToken token, Func<bool> online, Func<Message[]> cached)
     {
         this.api = api;
