@@ -33,6 +33,8 @@ internal sealed class WeatherWindow : Window
 {
   static readonly HttpClient Http=new(){Timeout=TimeSpan.FromSeconds(10)};
   static readonly string[] Periods=["Ночь","Утро","День","Вечер"];
+  // BELVAREN_WEATHER, a base address, sends both requests to a stand-in of the weather service.
+  static readonly string? Local=Environment.GetEnvironmentVariable("BELVAREN_WEATHER") is {Length:>0} local?local.TrimEnd('/')+"/":null;
   public WeatherWindow(LocalStore store,CancellationToken token)
   {
     var lifetime=CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -58,13 +60,13 @@ internal sealed class WeatherWindow : Window
       body.Children.Clear();body.Children.Add(Ui.PixelText("Загрузка прогноза…",11));
       try
       {
-        var result=await Http.GetFromJsonAsync<Locations>("https://geocoding-api.open-meteo.com/v1/search?count=1&language=ru&name="+Uri.EscapeDataString(cityName),stop);
+        var result=await Http.GetFromJsonAsync<Locations>((Local??"https://geocoding-api.open-meteo.com/")+"v1/search?count=1&language=ru&name="+Uri.EscapeDataString(cityName),stop);
         // Only a single geocoding match is accepted; a null or empty Results array shows "not
         // found".
         if(result?.Results is not[var city]){body.Children.Clear();body.Children.Add(Ui.PixelText("Город не найден.",11));return;}
         // Invariant formatting keeps the decimal point in coordinates whatever the UI culture.
         var coordinates=FormattableString.Invariant($"latitude={city.Latitude}&longitude={city.Longitude}");
-        var url="https://api.open-meteo.com/v1/forecast?"+coordinates+"&current=temperature_2m,weather_code,wind_speed_10m,wind_direction_10m,is_day&hourly=temperature_2m,weather_code,is_day&forecast_days=2&wind_speed_unit=ms&timezone=auto";
+        var url=(Local??"https://api.open-meteo.com/")+"v1/forecast?"+coordinates+"&current=temperature_2m,weather_code,wind_speed_10m,wind_direction_10m,is_day&hourly=temperature_2m,weather_code,is_day&forecast_days=2&wind_speed_unit=ms&timezone=auto";
         var forecast=await Http.GetFromJsonAsync<Forecast>(url,stop);if(forecast?.Current==null)throw new IOException();
         // The window may have closed while awaiting; painting then would touch a torn-down view.
         if(lifetime.IsCancellationRequested)return;

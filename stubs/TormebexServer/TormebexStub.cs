@@ -19,11 +19,12 @@ public static class TormebexStub
     /// <summary>Builds the server on the given loopback address (port 0 picks a free one), loading the seed file.</summary>
     public static WebApplication Build(string url, string seedPath)
     {
+        var state = StubState.Load(seedPath);
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
+        builder.Services.AddSingleton(state);
         var app = builder.Build();
-        var state = StubState.Load(seedPath);
         var hub = new Hub(state);
         app.UseWebSockets();
         Routes(app, state, hub);

@@ -1,0 +1,101 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BelvaRen;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using TormebexServer;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(BelvaRen.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelvaRen.Tests;
+
+public sealed class TestApp : Application
+{
+    public override void Initialize() => Ui.AddTheme(this);
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>The server stand-in, started in-process on a free loopback port with a fresh seed.</summary>
+sealed class Site : IAsyncDisposable
+{
+    readonly WebApplication app;
+    public string Url { get; }
+    internal StubState State => app.Services.GetRequiredService<StubState>();
+
+    Site(WebApplication app)
+    {
+        this.app = app;
+        Url = app.Urls.First().TrimEnd('/') + "/";
+    }
+
+    public static async Task<Site> Start()
+    {
+        var app = TormebexStub.Build("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        await app.StartAsync();
+        return new Site(app);
+    }
+
+    /// <summary>A client signed in as a seed account.</summary>
+    internal async Task<TormebexApi> SignIn(string handle)
+    {
+        var api = new TormebexApi(Url);
+        var step = await api.Login(handle, handle + "-pass", CancellationToken.None);
+        if (step.Account is null) await api.VerifyCode(step.Challenge!, "246810", CancellationToken.None);
+        return api;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await app.StopAsync();
+        await app.DisposeAsync();
+    }
+}
+
+static class Ux
+{
+    /// <summary>Runs the UI until the condition holds, failing after the timeout.</summary>
+    public static async Task Until(Func<bool> condition, int timeout = 15000, string? what = null)
+    {
+        var deadline = Environment.TickCount64 + timeout;
+        while (!condition())
+        {
+            if (Environment.TickCount64 > deadline) throw new TimeoutException("Timed out waiting for " + (what ?? "the UI"));
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+    }
+
+    public static IEnumerable<T> All<T>(Visual root) where T : Visual =>
+        root.GetSelfAndVisualDescendants().OfType<T>().Concat(root is ILogical logical ? logical.GetLogicalDescendants().OfType<T>() : []).Distinct();
+
+    public static T Named<T>(Visual root, string name) where T : Control =>
+        All<T>(root).First(control => AutomationProperties.GetName(control) == name);
+
+    public static T? Find<T>(Visual root, string name) where T : Control =>
+        All<T>(root).FirstOrDefault(control => AutomationProperties.GetName(control) == name && control.IsEffectivelyVisible);
+
+    public static bool Shows(Visual root, string text) =>
+        All<TextBlock>(root).Any(block => block.IsEffectivelyVisible && (block.Text ?? "").Contains(text));
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static readonly List<Window> opened = [];
+
+    static Ux()
+    {
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) => opened.Add((Window)window!));
+        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (window, _) => opened.Remove((Window)window!));
+    }
+
+    /// <summary>The last opened window of the type that is still open.</summary>
+    public static T? Open<T>() where T : Window => opened.OfType<T>().LastOrDefault();
+}
