@@ -169,12 +169,13 @@ sealed class ChatPane : Grid {
         editor.PlaceholderText = "Сообщение"; editor.ClearSelectionOnLostFocus = false;
         editor.MaxLength = 8_000; editor.Text = draft.Body;
         composerFormat.Load(draft.Body, draft.FormatV1); editor.CaretIndex = draft.Body.Length;
-        editor.KeyDown += async (_, e) => {
+        // Tunnel routing sees Enter before the text box turns it into a new line.
+        editor.AddHandler(InputElement.KeyDownEvent, async (_, e) => {
             KeyModifiers required = directory.Options.EnterSends ? KeyModifiers.None : KeyModifiers.Control;
             if (sms || e.Key != Key.Enter || e.KeyModifiers != required) return;
             e.Handled = true;
             await Send();
-        };
+        }, RoutingStrategies.Tunnel);
         editor.TextChanged += (_, _) => { composerFormat.Update(editor.Text ?? ""); ScheduleSave(); Buttons(); };
         editor.TextChanging += (_, _) => SignalTyping();
         AutomationProperties.SetName(editor, "Текст сообщения");

@@ -16,7 +16,7 @@ namespace BelvaRen;
 
 sealed partial class DirectoryWindow : Window
 {
-    private ConnectionMode requestedMode = ConnectionMode.Disconnected;
+    private ConnectionMode requestedMode = ConnectionMode.Online;
     private bool desktopPresenceAvailable;
     private bool appliedInvisible;
     private const string ContactAlertsKey = "contact-alerts";
