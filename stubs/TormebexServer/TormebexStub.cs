@@ -16,10 +16,13 @@ public static class TormebexStub
     const string SessionCookie = "tormebex_session", DeviceCookie = "tormebex_browser";
     const int PageSize = 30;
 
-    /// <summary>Builds the server on the given loopback address (port 0 picks a free one), loading the seed file.</summary>
-    public static WebApplication Build(string url, string seedPath)
+    /// <summary>
+    /// Builds the server on the given loopback address (port 0 picks a free one), loading the seed
+    /// file, or going on with the state of an earlier run.
+    /// </summary>
+    internal static WebApplication Build(string url, string seedPath, StubState? earlier = null)
     {
-        var state = StubState.Load(seedPath);
+        var state = earlier ?? StubState.Load(seedPath);
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();

@@ -27,7 +27,7 @@ public sealed class TestApp : Application
 /// <summary>The server stand-in, started in-process on a free loopback port with a fresh seed.</summary>
 sealed class Site : IAsyncDisposable
 {
-    readonly WebApplication app;
+    WebApplication app;
     public string Url { get; }
     internal StubState State => app.Services.GetRequiredService<StubState>();
 
@@ -42,6 +42,18 @@ sealed class Site : IAsyncDisposable
         var app = TormebexStub.Build("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"));
         await app.StartAsync();
         return new Site(app);
+    }
+
+    /// <summary>Stops answering, as a server that is down.</summary>
+    public Task Stop() => app.StopAsync();
+
+    /// <summary>Starts again on the same address with the same state.</summary>
+    public async Task Restart()
+    {
+        var state = State;
+        await app.DisposeAsync();
+        app = TormebexStub.Build(Url, "", state);
+        await app.StartAsync();
     }
 
     /// <summary>A client signed in as a seed account.</summary>
@@ -94,8 +106,35 @@ static class Ux
     {
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) => opened.Add((Window)window!));
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (window, _) => opened.Remove((Window)window!));
+        MenuBase.OpenedEvent.AddClassHandler(typeof(ContextMenu), (menu, _) => Menu = (ContextMenu)menu!);
     }
 
     /// <summary>The last opened window of the type that is still open.</summary>
     public static T? Open<T>() where T : Window => opened.OfType<T>().LastOrDefault();
+
+    public static Window Dialog(string title) => opened.Last(window => window.Title == title);
+
+    /// <summary>Clicks the named key of the open dialog with that title.</summary>
+    public static async Task Answer(string title, string key, Action<Window>? fill = null)
+    {
+        await Until(() => opened.Any(window => window.Title == title), what: title);
+        var dialog = Dialog(title);
+        fill?.Invoke(dialog);
+        Click(Named<Button>(dialog, key));
+    }
+
+    /// <summary>Clicks the menu item with that header, searching nested items too.</summary>
+    public static void Choose(IEnumerable<object?> items, string header)
+    {
+        var item = Flatten(items).First(item => item.Header as string == header);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    static IEnumerable<MenuItem> Flatten(IEnumerable<object?> items) =>
+        items.OfType<MenuItem>().SelectMany(item => Flatten(item.Items).Prepend(item));
+
+    /// <summary>The last context menu opened anywhere.</summary>
+    public static ContextMenu? Menu { get; private set; }
+
+
 }
