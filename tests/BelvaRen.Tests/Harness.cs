@@ -112,13 +112,13 @@ static class Ux
     /// <summary>The last opened window of the type that is still open.</summary>
     public static T? Open<T>() where T : Window => opened.OfType<T>().LastOrDefault();
 
-    public static Window Dialog(string title) => opened.Last(window => window.Title == title);
+    public static Window? Dialog(string title) => opened.LastOrDefault(window => window.Title == title);
 
     /// <summary>Clicks the named key of the open dialog with that title.</summary>
     public static async Task Answer(string title, string key, Action<Window>? fill = null)
     {
         await Until(() => opened.Any(window => window.Title == title), what: title);
-        var dialog = Dialog(title);
+        var dialog = Dialog(title)!;
         fill?.Invoke(dialog);
         Click(Named<Button>(dialog, key));
     }
