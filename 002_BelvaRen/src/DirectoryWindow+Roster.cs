@@ -149,8 +149,8 @@ sealed partial class DirectoryWindow
     /// <summary>
     /// The periodic and event-driven pass: reloads a roster that events marked dirty (and at least
     /// once a minute), turns buffered message.created ids into notices and sounds, and keeps the
-    /// unread counter, the open tabs and the birthdays current. A pass asked for while one runs is
-    /// run once more after it.
+    /// unread counter, the open tabs, the contacts' status lines and the birthdays current. A pass
+    /// asked for while one runs is run once more after it.
     /// </summary>
     async Task Refresh()
     {
@@ -176,6 +176,7 @@ sealed partial class DirectoryWindow
                     await window.RefreshSelected();
                     await window.RefreshUnreadTabs();
                 }
+                _ = RefreshStatusText(token);
                 _ = RefreshBirthdays(token);
             } while (refreshAgain && !token.IsCancellationRequested);
         }

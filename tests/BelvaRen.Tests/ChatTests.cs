@@ -112,7 +112,7 @@ public class ChatEditingTests
         Assert.DoesNotContain(feed.Items.OfType<Message>(), message => message.Body == "Сообщение 01");
         Ux.Click(Ux.Named<Button>(chat, "Меню"));
         await Ux.Until(() => Ux.Menu is not null);
-        Ux.Choose(Ux.Menu!.Items, "Ранние сообщения");
+        Ux.Pick("Ранние сообщения");
         await Ux.Until(() => feed.ItemCount == 35, what: "older page");
 
         Ux.Named<TextBox>(chat, "Текст сообщения").Text = "Недописанное";

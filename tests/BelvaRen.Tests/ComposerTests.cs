@@ -26,7 +26,7 @@ public class ComposerTests
         (editor.SelectionStart, editor.SelectionEnd) = (9, 16);
         Ux.Click(Ux.Named<Button>(chat, "Цвет текста"));
         await Ux.Until(() => Ux.Menu is { IsOpen: true });
-        Ux.Choose(Ux.Menu!.Items, "Красный");
+        Ux.Pick("Красный");
         // Text added after the red words takes their colour, as typing at the end of a run does.
         editor.CaretIndex = editor.Text!.Length;
 
@@ -34,7 +34,7 @@ public class ComposerTests
         await Ux.Answer("Смайлы · Lostik", "Улыбка");
         Ux.Click(Ux.Named<Button>(chat, "Меню"));
         await Ux.Until(() => Ux.Menu is { IsOpen: true } menu && menu.Items.OfType<MenuItem>().Any(item => item.Header as string == "Упомянуть контакт…"));
-        Ux.Choose(Ux.Menu!.Items, "Упомянуть контакт…");
+        Ux.Pick("Упомянуть контакт…");
         await Ux.Until(() => Ux.Open<ContactPicker>() is not null, what: "contact picker");
         var picker = Ux.Open<ContactPicker>()!;
         var query = Ux.Named<TextBox>(picker, "Логин или имя");
@@ -75,13 +75,13 @@ public class ComposerTests
         var chat = await ChatTests.Open(window, "Борис Смирнов");
         Ux.Click(Ux.Named<Button>(chat, "Меню"));
         await Ux.Until(() => Ux.Menu is { IsOpen: true });
-        Ux.Choose(Ux.Menu!.Items, "Будильник");
+        Ux.Pick("Будильник");
         await Ux.Until(() => Ux.Shows(chat, "Будильник отправлен."), what: "buzz sent");
 
         // Muted, a message raises no notice.
         Ux.Click(Ux.Named<Button>(chat, "Меню"));
         await Ux.Until(() => Ux.Menu is { IsOpen: true });
-        Ux.Choose(Ux.Menu!.Items, "Уведомлять о сообщениях");
+        Ux.Pick("Уведомлять о сообщениях");
         chat.Close();
         await bob.Post(conversation, new SendRequest("Тихо", "m-1", "", 0, 0, null, null), None);
         await Ux.Until(() => Ux.Shows(window, "Непрочитанные: 1"), what: "unread");
@@ -92,7 +92,7 @@ public class ComposerTests
         chat = await ChatTests.Open(window, "Борис Смирнов");
         Ux.Click(Ux.Named<Button>(chat, "Меню"));
         await Ux.Until(() => Ux.Menu is { IsOpen: true });
-        Ux.Choose(Ux.Menu!.Items, "Заблокировать…");
+        Ux.Pick("Заблокировать…");
         await Ux.Answer("Заблокировать контакт?", "Подтвердить");
         await Ux.Until(() => Ux.Shows(chat, "Вы заблокировали собеседника."), what: "blocked");
         Assert.Equal("blocked", (await Assert.ThrowsAsync<ApiError>(() => bob.Post(conversation, new SendRequest("?", "m-2", "", 0, 0, null, null), None))).Message);

@@ -13,7 +13,7 @@ public class GroupTests
     {
         Ux.Click(Ux.Named<Button>(window, key));
         await Ux.Until(() => Ux.Menu is { IsOpen: true } menu && menu.Items.OfType<MenuItem>().Any(entry => entry.Header as string == item), what: item);
-        Ux.Choose(Ux.Menu!.Items, item);
+        Ux.Pick(item);
     }
 
     static void MemberMenu(ChatWindow chat, string row, string item) =>

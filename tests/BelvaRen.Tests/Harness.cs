@@ -56,6 +56,11 @@ sealed class Site : IAsyncDisposable
         await app.StartAsync();
     }
 
+    public bool Follows(string from, string to)
+    {
+        lock (State.Gate) return State.Follows.Contains((State.ByHandle(from)!.Id, State.ByHandle(to)!.Id));
+    }
+
     /// <summary>A client signed in as a seed account.</summary>
     internal async Task<TormebexApi> SignIn(string handle)
     {
@@ -128,6 +133,14 @@ static class Ux
     {
         var item = Flatten(items).First(item => item.Header as string == header);
         item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>Chooses an item of the open context menu and closes the menu, as a click on it does.</summary>
+    public static void Pick(string header)
+    {
+        var menu = Menu!;
+        Choose(menu.Items, header);
+        menu.Close();
     }
 
     static IEnumerable<MenuItem> Flatten(IEnumerable<object?> items) =>
