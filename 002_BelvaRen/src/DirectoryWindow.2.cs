@@ -112,6 +112,7 @@ internal sealed partial class DirectoryWindow : Window
                 // An item counts as chosen when the rule points its way.
                 var wanted = rule is not null && rule.Allowed == valueShow;
                 if (wanted) item.IsChecked = true;
+                item.IsEnabled = true;
                 item.Click += async (_, _) =>
                 {
                     Exception? failure = null;

@@ -26,9 +26,10 @@ public static class TormebexStub
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.ClearProviders();
-        builder.Services.AddSingleton(state);
-        var app = builder.Build();
         var hub = new Hub(state);
+        builder.Services.AddSingleton(state);
+        builder.Services.AddSingleton(hub);
+        var app = builder.Build();
         app.UseWebSockets();
         Routes(app, state, hub);
         Weather.Routes(app);

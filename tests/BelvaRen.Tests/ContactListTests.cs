@@ -17,12 +17,17 @@ public class ContactListTests
         List(window).Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag?.ToString()?.Contains($"Name = {name},") == true);
 
     /// <summary>Opens a contact's menu as a right click on its row would.</summary>
-    internal static async Task ContactMenu(DirectoryWindow window, string name, string item)
+    internal static async Task OpenContactMenu(DirectoryWindow window, string name)
     {
         await Ux.Until(() => Row(window, name) is not null, what: name);
         var row = Row(window, name)!;
         row.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = row });
-        await Ux.Until(() => Ux.Menu is { IsOpen: true }, what: item);
+        await Ux.Until(() => Ux.Menu is { IsOpen: true }, what: "contact menu");
+    }
+
+    internal static async Task ContactMenu(DirectoryWindow window, string name, string item)
+    {
+        await OpenContactMenu(window, name);
         Ux.Pick(item);
     }
 

@@ -56,6 +56,13 @@ sealed class Site : IAsyncDisposable
         await app.StartAsync();
     }
 
+    public bool Connected(string handle)
+    {
+        string id;
+        lock (State.Gate) id = State.ByHandle(handle)!.Id;
+        return app.Services.GetRequiredService<Hub>().Connected(id);
+    }
+
     public bool Follows(string from, string to)
     {
         lock (State.Gate) return State.Follows.Contains((State.ByHandle(from)!.Id, State.ByHandle(to)!.Id));
@@ -88,6 +95,17 @@ static class Ux
             if (Environment.TickCount64 > deadline) throw new TimeoutException("Timed out waiting for " + (what ?? "the UI"));
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
+        }
+    }
+
+    /// <summary>As Until, for a condition that asks the server.</summary>
+    public static async Task Until(Func<Task<bool>> condition, string what)
+    {
+        var deadline = Environment.TickCount64 + 15000;
+        while (!await condition())
+        {
+            if (Environment.TickCount64 > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(50);
         }
     }
 
