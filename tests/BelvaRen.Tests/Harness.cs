@@ -132,6 +132,16 @@ static class Ux
         MenuBase.OpenedEvent.AddClassHandler(typeof(ContextMenu), (menu, _) => Menu = (ContextMenu)menu!);
     }
 
+    /// <summary>Closes what an earlier test left open, so each test starts from no windows and no menu.</summary>
+    public static void Reset()
+    {
+        Menu?.Close();
+        Menu = null;
+        foreach (var window in opened.ToArray()) window.Close();
+        opened.Clear();
+        Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>The last opened window of the type that is still open.</summary>
     public static T? Open<T>() where T : Window => opened.OfType<T>().LastOrDefault();
 

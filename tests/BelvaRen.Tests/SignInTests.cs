@@ -9,6 +9,7 @@ public class SignInTests
 {
     internal static async Task<DirectoryWindow> SignedIn(Site site, string handle, string? stateDir = null)
     {
+        Ux.Reset();
         var window = new DirectoryWindow(site.Url, stateDir ?? Directory.CreateTempSubdirectory().FullName);
         window.Show();
         await Ux.Until(() => Ux.Find<TextBox>(window, "Логин") is not null, what: "sign-in screen");
@@ -47,6 +48,7 @@ public class SignInTests
     public async Task EmptyFieldsAndAWrongPasswordAreReported()
     {
         await using var site = await Site.Start();
+        Ux.Reset();
         var window = new DirectoryWindow(site.Url, Directory.CreateTempSubdirectory().FullName);
         window.Show();
         await Ux.Until(() => Ux.Find<TextBox>(window, "Логин") is not null);
