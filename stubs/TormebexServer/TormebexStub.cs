@@ -15,6 +15,8 @@ public static class TormebexStub
 {
     const string SessionCookie = "tormebex_session", DeviceCookie = "tormebex_browser";
     const int PageSize = 30;
+    /// <summary>People search answers in small pages, as the site's own search does.</summary>
+    const int SearchPageSize = 2;
 
     /// <summary>
     /// Builds the server on the given loopback address (port 0 picks a free one), loading the seed
@@ -449,7 +451,7 @@ public static class TormebexStub
             var query = context.Request.Query["q"].ToString().Trim().TrimStart('@');
             return Json(Page(state.Users.Values.Where(user => query.Length > 0 && !state.Blocks.Contains((user.Id, me))
                     && (user.Handle.Contains(query, StringComparison.OrdinalIgnoreCase) || user.Nickname.Contains(query, StringComparison.OrdinalIgnoreCase)))
-                .OrderBy(user => user.Handle).Select(user => state.Account(user)), context.Request.Query["after"]));
+                .OrderBy(user => user.Handle).Select(user => state.Account(user)), context.Request.Query["after"], SearchPageSize));
         });
         Get("/profile/privacy/exceptions/desktop_presence", (context, me) => Json(Page(state.Exceptions
             .Where(pair => pair.Key.Owner == me)

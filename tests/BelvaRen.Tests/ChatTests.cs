@@ -1,7 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using BelvaRen;
 
 namespace BelvaRen.Tests;
@@ -59,6 +62,15 @@ public class ChatTests
         chat = await Open(window, "Борис Смирнов");
         chat.Activate();
         await Ux.Until(() => Ux.Shows(window, "Нет новых писем"), what: "read mark");
+
+        // A second conversation opens in a second tab; a click on a tab selects it again.
+        await Open(window, "Карина Лебедева");
+        await Ux.Until(() => Ux.Find<Border>(chat, "Борис Смирнов") is not null && Ux.Find<Border>(chat, "Карина Лебедева") is not null, what: "two tabs");
+        var tab = Ux.Named<Border>(chat, "Борис Смирнов");
+        var point = tab.TranslatePoint(new Avalonia.Point(10, 5), chat)!.Value;
+        chat.MouseDown(point, MouseButton.Left);
+        chat.MouseUp(point, MouseButton.Left);
+        await Ux.Until(() => Ux.Shows(chat, "Привет, Алиса!"), what: "selected tab");
         window.Close();
     }
 }

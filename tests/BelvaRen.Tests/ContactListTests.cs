@@ -94,6 +94,14 @@ public class ContactListTests
         filter.Text = "@dav";
         filter.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         await Ux.Until(() => Ux.Shows(window, "Результаты поиска") && Row(window, "Давид Орлов") is not null, what: "search results");
+        // "a" finds three people in pages of two; "Ещё" brings the third.
+        filter.Text = "a";
+        filter.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Button More() => Ux.All<Button>(window).First(button => button.Content as string == "Ещё");
+        await Ux.Until(() => List(window).ItemCount == 2 && More().IsEffectivelyVisible, what: "first page");
+        Ux.Click(More());
+        await Ux.Until(() => List(window).ItemCount == 3 && !More().IsEffectivelyVisible, what: "next page");
+        filter.Text = "dav";
 
         // "Добавить контакт" starts from the search text and follows the chosen person.
         Ux.Click(Ux.Named<Button>(window, "Добавить контакт…"));
