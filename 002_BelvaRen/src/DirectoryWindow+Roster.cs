@@ -265,24 +265,18 @@ sealed partial class DirectoryWindow
         return entry.Conversation ?? (entry.Person is { } person ? await service.StartChat(person.Handle, token) : null);
     }
 
-    async Task AttachFile(CancellationToken token)
-    {
-        try
-        {
-            if (await SelectedConversation(token) is not { } conversation || token.IsCancellationRequested) return;
-            OpenConversation(conversation, true);
-            if (chat is not null) await chat.PickAttachment();
-        }
-        catch (Exception error) when (CallFailure(error)) { if (!token.IsCancellationRequested) Report(error); }
-    }
+    Task AttachFile(CancellationToken token) => InSelectedConversation(token, window => window.PickAttachment());
 
-    async Task MentionContact(CancellationToken token)
+    Task MentionContact(CancellationToken token) => InSelectedConversation(token, window => window.MentionContact());
+
+    /// <summary>Opens the selected row's conversation and runs the action in its tab.</summary>
+    async Task InSelectedConversation(CancellationToken token, Func<ChatWindow, Task> action)
     {
         try
         {
             if (await SelectedConversation(token) is not { } conversation || token.IsCancellationRequested) return;
             OpenConversation(conversation, true);
-            if (chat is not null) await chat.MentionContact();
+            if (chat is not null) await action(chat);
         }
         catch (Exception error) when (CallFailure(error)) { if (!token.IsCancellationRequested) Report(error); }
     }

@@ -131,4 +131,29 @@ public class ContactListTests
         await Ux.Until(() => Row(window, "Дэйв") is null && Ux.Shows(window, "Заблокированных нет."), what: "unblocked");
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheContactMenuOpensTheArchiveAndAMentionInTheConversation()
+    {
+        await using var site = await Site.Start();
+        using var bob = await site.SignIn("bob");
+        var chat = await bob.StartChat("alice", None);
+        await bob.Post(chat.Id, new SendRequest("Слово для архива", "r-1", "", 0, 0, null, null), None);
+        var window = await SignInTests.SignedIn(site, "alice");
+        await ContactMenu(window, "Борис Смирнов", "Архив сообщений");
+        await Ux.Until(() => Ux.Open<ArchiveWindow>() is { } archive && Ux.Shows(archive, "Слово для архива"), what: "archive");
+        Ux.Open<ArchiveWindow>()!.Close();
+
+        await ContactMenu(window, "Борис Смирнов", "Упомянуть контакт…");
+        await Ux.Until(() => Ux.Open<ContactPicker>() is not null && Ux.Open<ChatWindow>() is not null, what: "picker in the conversation");
+        var picker = Ux.Open<ContactPicker>()!;
+        var query = Ux.Named<TextBox>(picker, "Логин или имя");
+        query.Text = "carol";
+        query.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await Ux.Until(() => Ux.Named<ListBox>(picker, "Найденные контакты").ItemCount > 0, what: "search results");
+        Ux.Named<ListBox>(picker, "Найденные контакты").SelectedIndex = 0;
+        Ux.Click(Ux.Named<Button>(picker, "Вставить @логин"));
+        await Ux.Until(() => Ux.Named<TextBox>(Ux.Open<ChatWindow>()!, "Текст сообщения").Text == "@carol", what: "mention");
+        window.Close();
+    }
 }
