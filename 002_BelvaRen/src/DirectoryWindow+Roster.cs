@@ -180,6 +180,8 @@ sealed partial class DirectoryWindow
                 _ = RefreshBirthdays(token);
             } while (refreshAgain && !token.IsCancellationRequested);
         }
+        // A pass cut short by a dropped connection or an ended session is left to the next one.
+        catch (Exception error) when (CallFailure(error) || error is ObjectDisposedException) { }
         finally { refreshing = false; }
     }
 

@@ -56,8 +56,12 @@ public class SessionTests
         for (var i = 0; i < 3; i++)
             await bob.Post(conversation, new SendRequest($"Просто сообщение {i}", $"a-{i + 2}", me.Id, 0, 0, null, null), None);
 
+        // Bob's new photo is what Alice's chat shows beside the messages.
+        var photo = await bob.Upload(new MemoryStream(Png(90, 90)), "я.png", "avatar", me.Id, None);
+        Assert.StartsWith("/api/v1/media/", (await bob.ChangeAvatar(photo.Id, None)).AvatarUrl);
         var window = await SignInTests.SignedIn(site, "alice");
         var chat = await ChatTests.Open(window, "Борис Смирнов");
+        await Ux.Until(() => Ux.All<Image>(chat).Count(image => image.Source is Avalonia.Media.Imaging.Bitmap { PixelSize.Width: 180 }) == 1, what: "peer portrait");
         await Ux.Until(() => Ux.Find<Button>(chat, "Открыть изображение") is not null && Ux.Find<Button>(chat, "Открыть вложение отчёт.txt") is not null, what: "attachments");
         Assert.Equal(Png(64, 48), await bob.Download(image.Id, None));
 
