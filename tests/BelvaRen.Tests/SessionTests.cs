@@ -33,6 +33,19 @@ public class SessionTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ClosingTheProgramEndsTheSessionAndItsWindows()
+    {
+        await using var site = await Site.Start();
+        var window = await SignInTests.SignedIn(site, "alice");
+        var chat = await ChatTests.Open(window, "Борис Смирнов");
+        await Ux.Until(() => site.Connected("alice"), what: "socket");
+        Ux.Click(Ux.Named<Button>(window, "Меню"));
+        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        Ux.Pick("Закрыть программу");
+        await Ux.Until(() => !window.IsVisible && !chat.IsVisible && !site.Connected("alice"), what: "closed");
+    }
+
     static byte[] Png(int width, int height)
     {
         using var bitmap = new SKBitmap(width, height);
