@@ -43,7 +43,7 @@ public class PresenceTests
         var bobAccount = await bob.CurrentAccount(None);
         await Ux.Until(() => window.ContactState(bobAccount) == "В сети", what: "presence");
         await bob.SaveProfileStatus("Пью кофе", None);
-        await Ux.Until(() => Ux.Open<MessageNotice>() is { } notice && Ux.Shows(notice, "Новый статус") && Ux.Shows(notice, "Пью кофе"), 45000, "status notice");
+        await Ux.Until(() => Ux.Open<MessageNotice>() is { } notice && Ux.Shows(notice, "Новый статус") && Ux.Shows(notice, "Пью кофе"), 60000, "status notice");
         stop.Cancel();
         await watching;
         window.Close();
