@@ -122,8 +122,7 @@ public class ChatEditingTests
         var feed = Ux.All<ListBox>(chat).First();
         await Ux.Until(() => feed.ItemCount == 30, what: "newest page");
         Assert.DoesNotContain(feed.Items.OfType<Message>(), message => message.Body == "Сообщение 01");
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is not null);
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Ранние сообщения");
         await Ux.Until(() => feed.ItemCount == 35, what: "older page");
 

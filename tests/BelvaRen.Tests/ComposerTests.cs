@@ -24,16 +24,14 @@ public class ComposerTests
         (editor.SelectionStart, editor.SelectionEnd) = (0, 6);
         Ux.Click(Ux.Named<Button>(chat, "Жирный"));
         (editor.SelectionStart, editor.SelectionEnd) = (9, 16);
-        Ux.Click(Ux.Named<Button>(chat, "Цвет текста"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Цвет текста"));
         Ux.Pick("Красный");
         // Text added after the red words takes their colour, as typing at the end of a run does.
         editor.CaretIndex = editor.Text!.Length;
 
         Ux.Click(Ux.Named<Button>(chat, "Смайлики"));
         await Ux.Answer("Смайлы · Lostik", "Улыбка");
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true } menu && menu.Items.OfType<MenuItem>().Any(item => item.Header as string == "Упомянуть контакт…"));
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Упомянуть контакт…");
         await Ux.Until(() => Ux.Open<ContactPicker>() is not null, what: "contact picker");
         var picker = Ux.Open<ContactPicker>()!;
@@ -73,14 +71,12 @@ public class ComposerTests
 
         // Alice buzzes back from the chat menu.
         var chat = await ChatTests.Open(window, "Борис Смирнов");
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Будильник");
         await Ux.Until(() => Ux.Shows(chat, "Будильник отправлен."), what: "buzz sent");
 
         // Muted, a message raises no notice.
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Уведомлять о сообщениях");
         chat.Close();
         await bob.Post(conversation, new SendRequest("Тихо", "m-1", "", 0, 0, null, null), None);
@@ -90,8 +86,7 @@ public class ComposerTests
 
         // Blocked from the chat, Bob can no longer write.
         chat = await ChatTests.Open(window, "Борис Смирнов");
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Заблокировать…");
         await Ux.Answer("Заблокировать контакт?", "Подтвердить");
         await Ux.Until(() => Ux.Shows(chat, "Вы заблокировали собеседника."), what: "blocked");

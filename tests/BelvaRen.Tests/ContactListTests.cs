@@ -21,8 +21,7 @@ public class ContactListTests
     {
         await Ux.Until(() => Row(window, name) is not null, what: name);
         var row = Row(window, name)!;
-        row.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = row });
-        await Ux.Until(() => Ux.Menu is { IsOpen: true }, what: "contact menu");
+        await Ux.OpenContextMenu(row);
     }
 
     internal static async Task ContactMenu(DirectoryWindow window, string name, string item)
@@ -33,8 +32,7 @@ public class ContactListTests
 
     static async Task RosterMenu(DirectoryWindow window, string item)
     {
-        Ux.Click(Ux.Named<Button>(window, "Меню списка контактов"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true } menu && menu.Items.OfType<MenuItem>().Any(entry => entry.Header as string == item), what: item);
+        await Ux.OpenMenu(Ux.Named<Button>(window, "Меню списка контактов"));
         Ux.Pick(item);
     }
 
@@ -121,8 +119,7 @@ public class ContactListTests
         await ContactMenu(window, "Дэйв", "Игнорировать…");
         await Ux.Answer("Заблокировать контакт?", "Заблокировать");
         await Ux.Until(() => Row(window, "Дэйв") is null, what: "blocked contact gone");
-        Ux.Click(Ux.Named<Button>(window, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(window, "Меню"));
         Ux.Pick("Заблокированные…");
         await Ux.Until(() => Row(window, "Дэйв") is not null, what: "blocked list");
         List(window).SelectedItem = Row(window, "Дэйв");

@@ -11,8 +11,7 @@ public class GroupTests
 
     static async Task Menu(Window window, string key, string item)
     {
-        Ux.Click(Ux.Named<Button>(window, key));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true } menu && menu.Items.OfType<MenuItem>().Any(entry => entry.Header as string == item), what: item);
+        await Ux.OpenMenu(Ux.Named<Button>(window, key));
         Ux.Pick(item);
     }
 

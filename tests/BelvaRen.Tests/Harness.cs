@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -161,6 +162,22 @@ static class Ux
     {
         var item = Flatten(items).First(item => item.Header as string == header);
         item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>Clicks a key that opens a context menu and waits for that menu, never an earlier one.</summary>
+    public static async Task OpenMenu(Button key)
+    {
+        Menu = null;
+        Click(key);
+        await Until(() => Menu is { IsOpen: true }, what: "menu");
+    }
+
+    /// <summary>Raises a context request on a control, as a right click does, and waits for the menu.</summary>
+    public static async Task OpenContextMenu(Control control)
+    {
+        Menu = null;
+        control.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = control });
+        await Until(() => Menu is { IsOpen: true }, what: "context menu");
     }
 
     /// <summary>Chooses an item of the open context menu and closes the menu, as a click on it does.</summary>

@@ -16,8 +16,7 @@ public class SessionTests
     {
         await using var site = await Site.Start();
         var window = await SignInTests.SignedIn(site, "alice");
-        Ux.Click(Ux.Named<Button>(window, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(window, "Меню"));
         Ux.Pick("Выйти из аккаунта");
         await Ux.Until(() => window.Title == "BelvaRen" && Ux.Find<TextBox>(window, "Логин") is not null, what: "sign-in screen");
         lock (site.State.Gate) Assert.Empty(site.State.Sessions);
@@ -40,8 +39,7 @@ public class SessionTests
         var window = await SignInTests.SignedIn(site, "alice");
         var chat = await ChatTests.Open(window, "Борис Смирнов");
         await Ux.Until(() => site.Connected("alice"), what: "socket");
-        Ux.Click(Ux.Named<Button>(window, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(window, "Меню"));
         Ux.Pick("Закрыть программу");
         await Ux.Until(() => !window.IsVisible && !chat.IsVisible && !site.Connected("alice"), what: "closed");
     }
@@ -78,8 +76,7 @@ public class SessionTests
         await Ux.Until(() => Ux.Find<Button>(chat, "Открыть изображение") is not null && Ux.Find<Button>(chat, "Открыть вложение отчёт.txt") is not null, what: "attachments");
         Assert.Equal(Png(64, 48), await bob.Download(image.Id, None));
 
-        Ux.Click(Ux.Named<Button>(chat, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Архив сообщений");
         await Ux.Until(() => Ux.Open<ArchiveWindow>() is { } open && Ux.Shows(open, "Просто сообщение 2"), what: "archive");
         var archive = Ux.Open<ArchiveWindow>()!;

@@ -13,8 +13,7 @@ public class WindowsTests
 
     static async Task Menu(Window window, string item)
     {
-        Ux.Click(Ux.Named<Button>(window, "Меню"));
-        await Ux.Until(() => Ux.Menu is { IsOpen: true });
+        await Ux.OpenMenu(Ux.Named<Button>(window, "Меню"));
         Ux.Pick(item);
     }
 
