@@ -69,11 +69,18 @@ public class ComposerTests
         await Ux.Until(() => shook, what: "shake");
         Ux.Open<MessageNotice>()!.Close();
 
-        // Alice buzzes back from the chat menu.
+        // Alice buzzes back from the chat menu, and Bob's socket gets it.
+        var events = new List<string>();
+        using var stop = new CancellationTokenSource();
+        var connected = new TaskCompletionSource();
+        var watching = bob.Watch(() => connected.TrySetResult(), (type, _) => { lock (events) events.Add(type); }, stop.Token).ContinueWith(_ => { });
+        await connected.Task;
         var chat = await ChatTests.Open(window, "Борис Смирнов");
         await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Будильник");
-        await Ux.Until(() => Ux.Shows(chat, "Будильник отправлен."), what: "buzz sent");
+        await Ux.Until(() => { lock (events) return events.Contains("conversation.buzz"); }, what: "buzz received");
+        stop.Cancel();
+        await watching;
 
         // Muted, a message raises no notice.
         await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
