@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -15,6 +13,12 @@ sealed partial class DirectoryWindow
 {
     /// <summary>Message notices and incoming sounds both need the message.created ids.</summary>
     bool WantsMessageAlerts => Options.Alerts || Options.MessageSounds && Options.IncomingSounds;
+
+    /// <summary>The incoming or outgoing message sound, when the options let it play.</summary>
+    void MessageSound(bool incoming)
+    {
+        if (Options.MessageSounds && (incoming ? Options.IncomingSounds : Options.OutgoingSounds)) playMessageSound(incoming);
+    }
 
     IEnumerable<Account> ActiveGroupPeers => chat?.ActiveGroupMembers ?? [];
 
@@ -205,7 +209,7 @@ sealed partial class DirectoryWindow
                 if (token.IsCancellationRequested || latest is null || latest.Sequence <= lastAlert.GetValueOrDefault(id)) continue;
                 lastAlert[id] = latest.Sequence;
                 if (!Options.AttachmentAlerts && string.IsNullOrEmpty(latest.Body)) continue;
-                if (Options.MessageSounds && Options.IncomingSounds) playMessageSound(true);
+                MessageSound(true);
                 if (!Options.Alerts) continue;
                 var sender = conversation.DirectPeer ?? new Account(latest.SenderId, "", latest.SenderNickname, "");
                 var title = conversation.Group is null ? DisplayName(sender) : $"{latest.SenderNickname} · {conversation.Name}";
@@ -222,13 +226,13 @@ sealed partial class DirectoryWindow
     {
         if (sequence <= lastAlert.GetValueOrDefault(conversationId)) return;
         lastAlert[conversationId] = sequence;
-        if (Options.MessageSounds && Options.IncomingSounds) playMessageSound(true);
+        MessageSound(true);
     }
 
     internal void SentMessage()
     {
         rosterDirty = true;
-        if (Options.MessageSounds && Options.OutgoingSounds) playMessageSound(false);
+        MessageSound(false);
     }
 
     internal void MessagesRead(string conversationId, long through)
