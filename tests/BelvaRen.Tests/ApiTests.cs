@@ -80,14 +80,10 @@ public class ApiTests
         var events = new List<(string Type, string? Id)>();
         var presence = new List<Dictionary<string, ProfilePresence>>();
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var connected = new TaskCompletionSource();
-        var watching = bob.Watch(() => connected.TrySetResult(), (type, id) => { lock (events) events.Add((type, id)); },
-            stop.Token, () => [alicePerson], items => { lock (presence) presence.Add(items); });
-        await connected.Task;
+        var watching = await Site.Connect(bob, stop.Token, (type, id) => { lock (events) events.Add((type, id)); },
+            () => [alicePerson], items => { lock (presence) presence.Add(items); });
         using var aliceStop = new CancellationTokenSource();
-        var aliceConnected = new TaskCompletionSource();
-        var aliceWatch = alice.Watch(() => aliceConnected.TrySetResult(), (_, _) => { }, aliceStop.Token);
-        await aliceConnected.Task;
+        var aliceWatch = await Site.Connect(alice, aliceStop.Token);
         await alice.Post(chat.Id, new SendRequest("Эй", "c-2", "", 0, 0, null, null), None);
         await alice.SendTyping(chat.Id, None);
         await Ux.Until(() => { lock (events) return events.Contains(("message.created", chat.Id)) && events.Contains(("conversation.typing", chat.Id)); }, what: "events");
@@ -95,7 +91,7 @@ public class ApiTests
         aliceStop.Cancel();
         await Ux.Until(() => { lock (presence) return presence[^1].GetValueOrDefault(alicePerson) is { Visible: true, Online: false }; }, what: "offline");
         stop.Cancel();
-        await Task.WhenAll(watching, aliceWatch).ContinueWith(_ => { });
+        await Task.WhenAll(watching, aliceWatch);
     }
 
     [Fact]

@@ -72,9 +72,7 @@ public class ComposerTests
         // Alice buzzes back from the chat menu, and Bob's socket gets it.
         var events = new List<string>();
         using var stop = new CancellationTokenSource();
-        var connected = new TaskCompletionSource();
-        var watching = bob.Watch(() => connected.TrySetResult(), (type, _) => { lock (events) events.Add(type); }, stop.Token).ContinueWith(_ => { });
-        await connected.Task;
+        var watching = await Site.Connect(bob, stop.Token, (type, _) => { lock (events) events.Add(type); });
         var chat = await ChatTests.Open(window, "Борис Смирнов");
         await Ux.OpenMenu(Ux.Named<Button>(chat, "Меню"));
         Ux.Pick("Будильник");

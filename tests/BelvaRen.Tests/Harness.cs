@@ -69,6 +69,19 @@ sealed class Site : IAsyncDisposable
         lock (State.Gate) return State.Follows.Contains((State.ByHandle(from)!.Id, State.ByHandle(to)!.Id));
     }
 
+    /// <summary>
+    /// Opens an account's event socket and returns once it is connected; the task handed back ends
+    /// with the socket.
+    /// </summary>
+    internal static async Task<Task> Connect(TormebexApi api, CancellationToken stop, Action<string, string?>? received = null,
+        Func<string[]>? watched = null, Action<Dictionary<string, ProfilePresence>>? presence = null)
+    {
+        var connected = new TaskCompletionSource();
+        var watching = api.Watch(() => connected.TrySetResult(), received ?? ((_, _) => { }), stop, watched, presence);
+        await connected.Task;
+        return watching.ContinueWith(_ => { });
+    }
+
     /// <summary>A client signed in as a seed account.</summary>
     internal async Task<TormebexApi> SignIn(string handle)
     {

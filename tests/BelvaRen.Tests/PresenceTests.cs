@@ -9,14 +9,6 @@ public class PresenceTests
 {
     static readonly CancellationToken None = CancellationToken.None;
 
-    static async Task<Task> Connect(TormebexApi api, CancellationToken stop)
-    {
-        var connected = new TaskCompletionSource();
-        var watching = api.Watch(() => connected.TrySetResult(), (_, _) => { }, stop);
-        await connected.Task;
-        return watching.ContinueWith(_ => { });
-    }
-
     static async Task ChooseStatus(DirectoryWindow window, string label)
     {
         Ux.Click(Ux.Named<Button>(window, "Сменить статус"));
@@ -37,7 +29,7 @@ public class PresenceTests
         await ContactListTests.ContactMenu(window, "Борис Смирнов", "Уведомлять о выходе в онлайн");
         await ContactListTests.ContactMenu(window, "Борис Смирнов", "Уведомлять о смене статуса");
         using var stop = new CancellationTokenSource();
-        var watching = await Connect(bob, stop.Token);
+        var watching = await Site.Connect(bob, stop.Token);
         await Ux.Until(() => Ux.Open<MessageNotice>() is { } notice && Ux.Shows(notice, "Контакт в сети"), what: "online notice");
         Ux.Open<MessageNotice>()!.Close();
         var bobAccount = await bob.CurrentAccount(None);
