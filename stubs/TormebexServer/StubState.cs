@@ -82,6 +82,8 @@ sealed class StubState
     public Dictionary<string, (string User, DateTimeOffset Expires)> Sessions { get; } = [];
     public Dictionary<string, (string User, bool Remember)> Challenges { get; } = [];
     public Dictionary<string, Chat> Chats { get; } = [];
+    /// <summary>Groups by the creator and the client id they were asked for with.</summary>
+    public Dictionary<(string User, string ClientId), string> CreatedGroups { get; } = [];
     public Dictionary<Guid, Media> Files { get; } = [];
     public Dictionary<(string Owner, string Person), (bool Allowed, long Version)> Exceptions { get; } = [];
     public Dictionary<string, Call> Calls { get; } = [];

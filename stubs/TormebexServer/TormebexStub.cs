@@ -201,16 +201,16 @@ public static class TormebexStub
         {
             var title = Text(body, "title")?.Trim() ?? "";
             if (title.Length == 0) return Error(HttpStatusCode.BadRequest, "bad_request");
-            var key = "group:" + Text(body, "client_id");
-            var chat = state.Chats.Values.FirstOrDefault(item => item.Kind == "group" && item.ClientIds.ContainsKey(key));
-            if (chat is null)
+            // A repeated client id is the same group, not a second one.
+            var key = (me, Text(body, "client_id") ?? "");
+            if (!state.CreatedGroups.TryGetValue(key, out var id))
             {
-                chat = new Chat(Guid.NewGuid().ToString("N"), "group") { Title = title, Owner = me };
+                var chat = new Chat(Guid.NewGuid().ToString("N"), "group") { Title = title, Owner = me };
                 chat.Members.Add(me);
-                chat.ClientIds[key] = new Post { Id = "", Sequence = 0, Sender = me, CreatedAt = DateTimeOffset.UtcNow };
                 state.Chats[chat.Id] = chat;
+                state.CreatedGroups[key] = id = chat.Id;
             }
-            return Json(new { id = chat.Id });
+            return Json(new { id });
         });
 
         // Messages.
