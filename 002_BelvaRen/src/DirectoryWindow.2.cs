@@ -23,7 +23,7 @@ internal sealed partial class DirectoryWindow : Window
             // With no network session only the "open conversation" item is offered, and only when
             // the entry has a cached conversation or a recent one with the same person id;
             // otherwise no menu is shown.
-            var cached = entry.Conversation ?? recent.FirstOrDefault(peer => peer.Id == entry.Person?.Id);
+            var cached = entry.Conversation ?? recent.FirstOrDefault(peer => peer.DirectPeer is { } direct && direct.Id == entry.Person?.Id);
             if (cached is not null) DeskMenu.ShowAtPointer(anchor, RosterIcons.MenuItem("Открыть диалог", "conversation", () => OpenConversation(cached), true));
             return;
         }

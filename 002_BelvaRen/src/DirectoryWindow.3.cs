@@ -176,17 +176,11 @@ internal sealed partial class DirectoryWindow : Window
         {
             HashSet<string> ids = rosterPreferences.Folders.Select(folder => folder.Id).ToHashSet(StringComparer.Ordinal);
             var grouped = friends.ToLookup(friend => rosterPreferences.Membership.GetValueOrDefault(friend.Key) is { } id && ids.Contains(id) ? id : FriendsKey);
-            void Add(string id, string title, Entry[] contacts)
-            {
-                next.Add(new FolderHeader(id, title, contacts.Length, contacts.Count(entry => PresenceOrder(entry) == 0)));
-                if (!collapsedFolders.Contains(id))
-                    next.AddRange(OrderedRoster(contacts));
-            }
-            Add(FriendsKey, "Друзья", grouped[FriendsKey].ToArray());
+            AddFolder(next, FriendsKey, "Друзья", grouped[FriendsKey].ToArray());
             foreach (ContactFolder folder in rosterPreferences.Folders)
-                Add(folder.Id, folder.Name, grouped[folder.Id].ToArray());
+                AddFolder(next, folder.Id, folder.Name, grouped[folder.Id].ToArray());
             if (temporary.Count > 0)
-                Add(TemporaryKey, "", [.. temporary]);
+                AddFolder(next, TemporaryKey, "Временные", [.. temporary]);
         }
         else
         {

@@ -600,7 +600,7 @@ sealed partial class DirectoryWindow : Window
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         timeout.CancelAfter(TimeSpan.FromSeconds(2));
-        try { await service.EndCall(id, timeout.Token); }
+        try { await service.EndCall(id, timeout.Token, disconnecting: true); }
         catch (Exception error) when (CallFailure(error) || error is ObjectDisposedException) { }
     }
 

@@ -66,11 +66,15 @@ sealed class Call
     public required string Id { get; init; }
     public required string Chat { get; init; }
     public required string Caller { get; init; }
-    public required string[] People { get; init; }
+    public required List<string> People { get; init; }
     public required bool Video { get; init; }
     public required bool Group { get; init; }
-    public bool Accepted { get; set; }
+    /// <summary>The members who have answered.</summary>
+    public HashSet<string> Accepted { get; } = [];
     public int KeyIndex { get; set; }
+
+    /// <summary>The caller's view reads accepted once anyone has answered; each other member's once that member has.</summary>
+    public bool AcceptedBy(string viewer) => viewer == Caller ? Accepted.Count > 0 : Accepted.Contains(viewer);
 }
 
 sealed class StubState
@@ -94,7 +98,8 @@ sealed class StubState
     {
         foreach (var account in seed.Accounts)
         {
-            var user = new User(Guid.NewGuid().ToString("D"), account);
+            // The id comes from the handle, so the same seed gives the same ids at every start.
+            var user = new User(new Guid(MD5.HashData(System.Text.Encoding.UTF8.GetBytes(account.Handle.ToLowerInvariant()))).ToString("D"), account);
             Users[user.Id] = user;
         }
         foreach (var pair in seed.Follows)
@@ -216,7 +221,7 @@ sealed class StubState
     public object CallState(Call call, string viewer) => new
     {
         id = call.Id, conversation = call.Chat, incoming = viewer != call.Caller, video = call.Video,
-        accepted = call.Accepted, group = call.Group, people = call.People, key_index = call.KeyIndex,
+        accepted = call.AcceptedBy(viewer), group = call.Group, people = call.People.ToArray(), key_index = call.KeyIndex,
     };
 
     /// <summary>Days from the date to the next birthday, and the age then reached when the year is known.</summary>

@@ -502,13 +502,13 @@ public static class TormebexStub
         Post("/client/calls/{id}/accept", (context, me, _) =>
         {
             if (Joined(context, me) is not { } call || call.Caller == me) return NotFound;
-            call.Accepted = true;
+            call.Accepted.Add(me);
             hub.Send(call.People, "call.changed", call.Chat);
             return Json(state.CallState(call, me));
         });
         Post("/client/calls/{id}/join", (context, me, _) =>
         {
-            if (Joined(context, me) is not { Accepted: true } call) return NotFound;
+            if (Joined(context, me) is not { } call || !call.AcceptedBy(me)) return NotFound;
             const string base32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
             return Json(new
             {
@@ -520,8 +520,12 @@ public static class TormebexStub
         Post("/client/calls/{id}/end", (context, me, _) =>
         {
             if (Joined(context, me) is not { } call) return NotFound;
-            state.Calls.Remove(call.Id);
-            hub.Send(call.People, "call.changed", call.Chat);
+            string[] people = [.. call.People];
+            // Only the sender leaves; the call ends for everyone when the caller ends it before anyone
+            // answered, or when fewer than two members remain.
+            call.People.Remove(me);
+            if (me == call.Caller && call.Accepted.Count == 0 || call.People.Count < 2) state.Calls.Remove(call.Id);
+            hub.Send(people, "call.changed", call.Chat);
             return Json(new { });
         });
 

@@ -116,5 +116,26 @@ public class ApiTests
         Assert.Equal("call_busy", (await Assert.ThrowsAsync<ApiError>(() => carol.StartCall(busy.Id, false, None))).Message);
         await alice.EndCall(placed.Id, None);
         Assert.Null((await bob.ReadCall(None))!.Call);
+
+        // In a group each member answers for itself, and one member's hang-up ends only its part.
+        var group = await alice.CreateGroup("Созвон", None);
+        foreach (var (member, handle) in new[] { (bob, "bob"), (carol, "carol") })
+        {
+            await alice.Invite(group.Id, handle, None);
+            await member.ChangeGroup(group.Id, new("accept"), None);
+        }
+        var call = await alice.StartCall(group.Id, false, None);
+        await bob.AcceptCall(call.Id, None);
+        Assert.Equal((true, false), ((await alice.ReadCall(None))!.Call!.Accepted, (await carol.ReadCall(None))!.Call!.Accepted));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Assert.ThrowsAsync<ApiError>(() => carol.JoinCall(call.Id, None))).Status);
+        await carol.EndCall(call.Id, None);
+        Assert.Null((await carol.ReadCall(None))!.Call);
+        Assert.True((await bob.ReadCall(None))!.Call!.Accepted);
+        await bob.EndCall(call.Id, None);
+        Assert.Null((await alice.ReadCall(None))!.Call);
+        // The caller's hang-up before anyone answered ends the call for every member.
+        call = await alice.StartCall(group.Id, false, None);
+        await alice.EndCall(call.Id, None);
+        Assert.Null((await bob.ReadCall(None))!.Call);
     }
 }

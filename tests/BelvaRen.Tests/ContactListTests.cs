@@ -46,6 +46,8 @@ public class ContactListTests
         var window = await SignInTests.SignedIn(site, "alice");
         await Ux.Until(() => Row(window, "Борис Смирнов") is not null && Row(window, "Давид Орлов") is not null, what: "friends and the temporary contact");
         Assert.Contains("Total = 1", Row(window, "Недавние диалоги")!.Tag!.ToString());
+        // A person who is not a mutual friend stands under the temporary folder, with no online count.
+        Assert.Equal("Временные (1), развёрнуто", Avalonia.Automation.AutomationProperties.GetName(Row(window, "Временные")!));
         // The recent folder starts collapsed and opens from the inbox link.
         Ux.Click(Ux.Named<Button>(window, "Открыть диалоги"));
         await Ux.Until(() => List(window).Items.OfType<ListBoxItem>().Count(item => item.Tag?.ToString()?.Contains("Name = Давид Орлов,") == true) == 2, what: "recent row");

@@ -39,7 +39,7 @@ public class WindowsTests
     }
 
     [AvaloniaFact]
-    public async Task AColourPresetRecoloursAndIsKeptAfterARestart()
+    public async Task AColourPresetOrTheSliderRecoloursAndIsKeptAfterARestart()
     {
         await using var site = await Site.Start();
         var state = Directory.CreateTempSubdirectory().FullName;
@@ -53,11 +53,18 @@ public class WindowsTests
             Ux.Click(Ux.Named<Button>(colours, "Зелёный"));
             Assert.Equal(104, ThemeTone.Hue);
             Assert.NotEqual(Avalonia.Media.Color.Parse("#907ca6"), ((Avalonia.Media.SolidColorBrush)brush).Color);
+            // Two slider positions give two hues from the track; the last one is saved.
+            var slider = Ux.Named<Slider>(colours, "Оттенок окна");
+            slider.Value = 44;
+            var (hue, colour) = (ThemeTone.Hue, ((Avalonia.Media.SolidColorBrush)brush).Color);
+            slider.Value = 132;
+            Assert.Equal((90, 270), (hue, ThemeTone.Hue));
+            Assert.NotEqual(colour, ((Avalonia.Media.SolidColorBrush)brush).Color);
             Ux.Click(Ux.Named<Button>(colours, "Сохранить"));
             window.Close();
             ThemeTone.Apply(ThemeTone.DefaultHue);
             window = new DirectoryWindow(site.Url, state);
-            Assert.Equal(104, ThemeTone.Hue);
+            Assert.Equal(270, ThemeTone.Hue);
             window.Close();
         }
         finally { ThemeTone.Apply(ThemeTone.DefaultHue); }
