@@ -116,7 +116,7 @@ internal sealed class OutlineLabel : TextBlock
             // Any decoration is drawn as one line a pixel below the baseline, whatever kind of
             // decoration was set.
             var y = origin.Y + line.Baseline + 1;
-            context.DrawLine(new Pen(brush), new Point(origin.X, y), new Point(origin.X + line.Width, y));
+            context.DrawLine(new Pen(brush), new Point(origin.X + line.Start, y), new Point(origin.X + line.Start + line.Width, y));
         }
     }
 }

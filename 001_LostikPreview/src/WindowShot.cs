@@ -99,7 +99,11 @@ internal static class WindowShot
 			var display = XOpenDisplay(0);
 			if (display == 0) throw new Exception("XOpenDisplay");
 			var image = XGetImage(display, (nuint)handle, 0, 0, (uint)width, (uint)height, nuint.MaxValue, 2); // ZPixmap
-			if (image == 0) throw new Exception("XGetImage");
+			if (image == 0)
+			{
+				XCloseDisplay(display);
+				throw new Exception("XGetImage");
+			}
 			try
 			{
 				var ximage = Marshal.PtrToStructure<XImage>(image);

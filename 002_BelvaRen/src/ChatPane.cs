@@ -86,7 +86,7 @@ sealed class ChatPane : Grid {
     public IReadOnlyList<Account> GroupMembers => groupRoster?.Members ?? [];
     Revision? revision;
     Pending? pending;
-    CancellationToken Token => lifetime.Token;
+    CancellationToken Token { get; }
     long? latestHistorySequence;
     bool uploading;
     long reply, readThrough, unreadThrough;
@@ -124,6 +124,7 @@ sealed class ChatPane : Grid {
         this.directory = directory;
         this.tabChanged = tabChanged;
         lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
+        Token = lifetime.Token;
         readThrough = conversation.LastReadSequence;
         // The newest sequence is the exact high-water mark already loaded by
         // the conversation list, without an extra request for the opened tab.
@@ -507,8 +508,9 @@ sealed class ChatPane : Grid {
     }
 
     async Task LoadPortraits() {
+        Bitmap? own = null;
         try {
-            Bitmap? own = await api.Avatar(me.AvatarUrl, Token);
+            own = await api.Avatar(me.AvatarUrl, Token);
             Account? person = conversation.DirectPeer;
             Bitmap? peer = person is null ? null : await api.Avatar(person.AvatarUrl, Token);
             // Bitmaps loaded after the tab closed are disposed here because Close has already
@@ -519,7 +521,8 @@ sealed class ChatPane : Grid {
             ownPortrait = own; peerPortrait = peer;
             View.SetLivePortraits(ownPortrait, peerPortrait);
         } catch (OperationCanceledException) when (Token.IsCancellationRequested) {
-        } catch (Exception e) { Failed(e); }
+            own?.Dispose();
+        } catch (Exception e) { own?.Dispose(); Failed(e); }
     }
 
     Task Profile() {
@@ -1188,5 +1191,6 @@ sealed class ChatPane : Grid {
         SaveDraft(); lifetime.Cancel(); ClearAttachments();
         View.SetLivePortraits(null, null);
         ownPortrait?.Dispose(); peerPortrait?.Dispose();
+        lifetime.Dispose();
     }
 }

@@ -16,7 +16,7 @@ sealed class ChatWindow : Window {
     /// <summary>
     /// Open panes keyed by conversation id, in the order the tabs were opened.
     /// </summary>
-    readonly Dictionary<string, ChatPane> open = [];
+    readonly OrderedDictionary<string, ChatPane> open = [];
     readonly HashSet<string> unreadUpdates = new(StringComparer.Ordinal);
     readonly Viewbox frame = new() { Stretch = Stretch.Uniform };
     ChatPane? selected;

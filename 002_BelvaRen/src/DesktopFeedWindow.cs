@@ -158,7 +158,7 @@ sealed class DesktopFeedWindow:Window
         await load(stop);
         if(!stop.IsCancellationRequested)
         {
-          index++;
+          if(index+1<items.Count)index++;
           show();
         }
       }
@@ -175,6 +175,7 @@ sealed class DesktopFeedWindow:Window
         System.Text.Json.JsonException)
       {
         window.text.Text="Не удалось загрузить новости.";
+        window.text.IsVisible=older.IsEnabled=true;
       }
       finally
       {
@@ -272,10 +273,11 @@ sealed class DesktopFeedWindow:Window
         window.statusArea.IsVisible=true;
         window.progressBar.IsVisible=false;
         window.status.Text="Распаковываю…";
+        var stopping=window.lifetime.Token;
         try
         {
-          var path=await DesktopUpdate.Extract(release,cached,window.lifetime.Token);
-          if(window.lifetime.Token.IsCancellationRequested)
+          var path=await DesktopUpdate.Extract(release,cached,stopping);
+          if(stopping.IsCancellationRequested)
           {
             busy=false;
             update.IsEnabled=later.IsEnabled=true;
@@ -283,6 +285,9 @@ sealed class DesktopFeedWindow:Window
           }
           window.status.Text="Запуск…";
           restart(path);
+        }
+        catch(OperationCanceledException) when(stopping.IsCancellationRequested)
+        {
         }
         catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException or
           InvalidOperationException or UnauthorizedAccessException)
@@ -300,7 +305,7 @@ sealed class DesktopFeedWindow:Window
       if(busy)return;
       busy=true;
       update.IsEnabled=later.IsEnabled=false;
-      window.statusArea.IsVisible=true;
+      window.statusArea.IsVisible=window.progressBar.IsVisible=true;
       window.status.Text="Загрузка 0%.";
       var stop=window.lifetime.Token;
       var progress=new Progress<int>(percent=>

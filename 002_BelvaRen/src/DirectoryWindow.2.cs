@@ -355,6 +355,7 @@ internal sealed partial class DirectoryWindow : Window
                             Ui.Row(accept, reject)
                         }
                     }, Ui.Brush("#faf6fc"), 5);
+                    row.Tag = accept;
                     async void Respond(bool acceptInvite)
                     {
                         // working is shared by every row, so only one accept or reject request
@@ -373,7 +374,7 @@ internal sealed partial class DirectoryWindow : Window
                             message.Text = rows.Children.Count == 0 ? "Новых приглашений нет." : "";
                             // The dialog closes by itself once the last invitation is handled.
                             if (rows.Children.Count == 0) dialog.Close();
-                            else { working = false; accept.Focus(); }
+                            else { working = false; ((Button)rows.Children[0].Tag!).Focus(); }
                         }
                         catch (OperationCanceledException) when (closed.IsCancellationRequested) { }
                         catch (Exception error) when (CallFailure(error)) { failure = error; }

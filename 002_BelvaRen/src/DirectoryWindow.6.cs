@@ -113,7 +113,7 @@ sealed partial class DirectoryWindow : Window
             {
                 return (peer.Id, (string?)(await service.Profile(peer.Handle, token)).Status);
             }
-            catch (OperationCanceledException) when (!token.IsCancellationRequested)
+            catch (Exception error) when (CallFailure(error))
             {
                 return (peer.Id, null);
             }

@@ -30,7 +30,7 @@ namespace BelvaRen;
 internal sealed class TormebexApi : IDisposable
 {
     private const string SessionCookie = "tormebex_session";
-    private readonly HttpClient http;
+    private readonly HttpClient http, uploads;
     private readonly CookieContainer cookies = new();
     private readonly object transportLock = new();
     private CancellationTokenSource? transport = new();
@@ -47,9 +47,13 @@ internal sealed class TormebexApi : IDisposable
         Origin = site;
         // With redirects off, a 3xx reply reaches CheckStatus as a non-success status and becomes
         // an ApiError, so cookies never go to a redirect target. The 12 s timeout applies to each
-        // request made through this client; the socket in Watch does not use it.
-        http = new(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false }) { BaseAddress = site, Timeout = TimeSpan.FromSeconds(12) };
+        // request made through this client; the socket in Watch does not use it. Uploads share the
+        // handler and its cookies but have ten minutes, since sending their body takes longer.
+        var handler = new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false };
+        http = new(handler) { BaseAddress = site, Timeout = TimeSpan.FromSeconds(12) };
+        uploads = new(handler, false) { BaseAddress = site, Timeout = TimeSpan.FromMinutes(10) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
+        uploads.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
     }
     public Uri Origin { get; }
     public async Task<CurrentCall?> ReadCall(CancellationToken token) => await Get<CurrentCall>("client/calls", token);
@@ -292,7 +296,7 @@ internal sealed class TormebexApi : IDisposable
         request.Headers.Add("X-Expected-Owner", account);
         using var network = UseTransport(token);
         token = network.Token;
-        using var response = await http.SendAsync(request, token);
+        using var response = await uploads.SendAsync(request, token);
         await CheckStatus(response, token);
         return await Decode<MediaFile>(response, token);
     }
@@ -504,6 +508,7 @@ internal sealed class TormebexApi : IDisposable
     {
         // Pausing first cancels in-flight transport work before the HttpClient is disposed.
         PauseTransport();
+        uploads.Dispose();
         http.Dispose();
     }
     /// <summary>

@@ -63,6 +63,17 @@ public class SessionTests
         var file = await bob.Upload(new MemoryStream("отчёт"u8.ToArray()), "отчёт.txt", "file", me.Id, None);
         Assert.Equal((true, false), (image.IsImage, file.IsImage));
         Assert.Equal("too_large", (await Assert.ThrowsAsync<ApiError>(() => bob.Upload(new MemoryStream(new byte[3 * 1024 * 1024]), "big.bin", "file", me.Id, None))).Message);
+        // A body that takes longer than 12 s to send, as over a slow uplink, still arrives.
+        var uplink = new System.IO.Pipelines.Pipe();
+        var slow = bob.Upload(uplink.Reader.AsStream(), "медленно.png", "post", me.Id, None);
+        var png = Png(64, 48);
+        foreach (var part in png.Chunk(png.Length / 13 + 1))
+        {
+            await uplink.Writer.WriteAsync(part);
+            await Task.Delay(1000);
+        }
+        await uplink.Writer.CompleteAsync();
+        Assert.Equal(png, await bob.Download((await slow).Id, None));
         await bob.Post(conversation, new SendRequest("Смотри, какой закат", "a-1", me.Id, 0, 0, [image.Id, file.Id], null), None);
         for (var i = 0; i < 3; i++)
             await bob.Post(conversation, new SendRequest($"Просто сообщение {i}", $"a-{i + 2}", me.Id, 0, 0, null, null), None);

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Threading;
 using BelvaRen;
 using LostikPreview;
 
@@ -129,10 +130,32 @@ public class WindowsTests
         await Menu(window, "Новости Tormebex…");
         await Ux.Until(() => Ux.Dialog("Новости Lostik") is { } open && Ux.Shows(open, "Новая версия клиента"), what: "first news");
         var news = Ux.Dialog("Новости Lostik")!;
-        for (var step = 0; step < 2; step++) Ux.Click(Ux.Named<Button>(news, "Раньше"));
+        var older = Ux.Named<Button>(news, "Раньше");
+        Ux.Click(older);
+        await Ux.Until(() => Ux.Shows(news, "Дни рождения"), what: "second item");
+        // An older page that fails to load says so and can be asked for again.
+        await site.Stop();
+        Ux.Click(older);
+        await Ux.Until(() => Ux.Shows(news, "Не удалось загрузить новости.") && older.IsEnabled, what: "paging error");
+        await site.Restart();
+        Ux.Click(older);
         await Ux.Until(() => Ux.Shows(news, "Добро пожаловать"), what: "last page");
         Ux.Click(Ux.Named<Button>(news, "Новее"));
         await Ux.Until(() => Ux.Shows(news, "Дни рождения"), what: "back");
+        news.Close();
+
+        // An older page with nothing new keeps the item shown.
+        await Menu(window, "Новости Tormebex…");
+        await Ux.Until(() => Ux.Dialog("Новости Lostik") is { } again && Ux.Shows(again, "Новая версия клиента"), what: "news again");
+        news = Ux.Dialog("Новости Lostik")!;
+        older = Ux.Named<Button>(news, "Раньше");
+        lock (site.State.Gate) site.State.News.RemoveAt(2);
+        Ux.Click(older);
+        Ux.Click(older);
+        await Ux.Until(() => !older.IsEnabled && Ux.Shows(news, "Дни рождения"), what: "nothing older");
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Ux.Shows(news, "Дни рождения") && !older.IsEnabled);
         news.Close();
 
         lock (site.State.Gate) site.State.News.Clear();
