@@ -152,7 +152,7 @@ public class WindowsTests
         lock (site.State.Gate) site.State.News.RemoveAt(2);
         Ux.Click(older);
         Ux.Click(older);
-        await Ux.Until(() => !older.IsEnabled && Ux.Shows(news, "Дни рождения"), what: "nothing older");
+        // The empty page comes back from the loopback stand-in well within this pause.
         await Task.Delay(300);
         Dispatcher.UIThread.RunJobs();
         Assert.True(Ux.Shows(news, "Дни рождения") && !older.IsEnabled);
